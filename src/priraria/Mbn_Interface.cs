@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Runtime.InteropServices;
+using System.Runtime.InteropServices.ComTypes;
 using System.Threading;
 using MbnApi;
 
@@ -129,7 +130,7 @@ namespace priraria
                             break;
                     }
 
-                    IMbnCapabilities imbnCapabilities = mobileInterface.GetInterfaceCapability();
+                    MBN_INTERFACE_CAPS imbnCapabilities = mobileInterface.GetInterfaceCapability();
 
                     String imodel = imbnCapabilities.model;
 
