@@ -179,10 +179,10 @@ public class fdtl
 
         int control_result_id = 0;
 
+        Mbn_Interface.init();
         if (Global.fastbootDownload == false)
         {
             int mbim_count = 0;
-            Mbn_Interface.init();
 
             // Polls up to five times, 3 s apart (about 15 s), for an MBIM device. If none is
             // found, the serial/AT path is used instead.
