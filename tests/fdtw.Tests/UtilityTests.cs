@@ -1,5 +1,4 @@
 using System.IO;
-using System.Linq;
 using priraria;
 using Stubs;
 using Xunit;
