@@ -20,8 +20,8 @@ public class fdtl
     }
 
     /// <summary>
-    /// Deletes the auth key file and leftover download artifacts. The try around the first delete
-    /// means a failure there does not stop the directory cleanup.
+    /// Deletes the auth key file and leftover download artifacts in the tool's own temp folder. A
+    /// file that cannot be deleted is skipped, so a failure does not stop the cleanup.
     /// </summary>
     private static void removeAllTempFile()
     {
@@ -33,14 +33,18 @@ public class fdtl
         DirectoryInfo di = new DirectoryInfo(Global.userTempFolder);
         foreach (FileInfo file in di.GetFiles())
         {
-            if (file.Extension == ".mbn")
-                file.Delete();
-            else if (file.Name == "firehose.log")
-                file.Delete();
-            else if (file.Extension == ".bin")
-                file.Delete();
-            else if (file.Extension == ".img")
-                file.Delete();
+            try
+            {
+                if (file.Extension == ".mbn")
+                    file.Delete();
+                else if (file.Name == "firehose.log")
+                    file.Delete();
+                else if (file.Extension == ".bin")
+                    file.Delete();
+                else if (file.Extension == ".img")
+                    file.Delete();
+            }
+            catch (Exception) { }
         }
 
     }
@@ -160,10 +164,11 @@ public class fdtl
             }
         }
 
-        Global.userTempFolder = Path.GetTempPath();
+        Global.userTempFolder = Path.Combine(Path.GetTempPath(), "fdtw");
+        Directory.CreateDirectory(Global.userTempFolder);
         Global.userTempLog = Path.Combine(Path.GetTempPath(), "fdtw_" + DateTime.Now.ToString("yyyyMMdd_HHmm") + ".log");
-        // Runs after the temp folder is set, because removeAllTempFile lists that folder. It
-        // clears leftover .mbn, .bin and .img files and firehose.log from earlier runs.
+        // Runs after the tool's temp folder is made, because removeAllTempFile lists that folder.
+        // It clears leftover .mbn, .bin and .img files and firehose.log from earlier runs.
         removeAllTempFile();
 
         // don't use usb waiting time perform mbn action
@@ -512,15 +517,15 @@ public class fdtl
                 isReboot_serial = Utility.processOemPriReboot();
             }
         }
+        // The reboot wait gets 400 seconds of its own, since the wait above may have used up its
+        // whole budget.
+        loopCount = 400;
         if (isReboot_mbn == true)
         {
             Utility.writeLog("[doOemPriReboot_mbn] Rebooting ...");
             Console.WriteLine("\n\nWaiting for module initalization");
             Console.Write("Module Rebooting......................");
             Thread.Sleep(10000);
-            // loopCount is not reset here, so this wait only gets whatever is left of the
-            // 400-second budget from the earlier wait. If that wait used up most of it, the reboot
-            // wait times out early.
             while (Mbn_Interface.getMbimDeviceCount(false) == 0)
             {
                 if (loopCount % 5 == 0)
@@ -543,8 +548,6 @@ public class fdtl
             Console.WriteLine("\n\nWaiting for module initalization");
             Console.Write("Module Rebooting......................");
             Thread.Sleep(10000);
-            // Same shared countdown as the MBIM branch: the serial wait continues from the
-            // remaining loopCount rather than starting over.
             while (Utility.serial_ati() != 0)
             {
                 if (loopCount % 5 == 0)
@@ -583,7 +586,10 @@ public class fdtl
                 Utility.writeLog("Upgrade Successful");
                 Console.WriteLine("Upgrade Successful");
                 if (isAutoMode)
+                {
+                    removeAllTempFile();
                     return 0;
+                }
             }
             else
                 Console.WriteLine(Global.flashResultList[0]);

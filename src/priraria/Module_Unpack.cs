@@ -37,9 +37,9 @@ namespace priraria
         }
 
         /// <summary>
-        /// Unpacks the images of every package into the temp folder, flashes them and removes them
-        /// again. 0 on success; 9 a package missing or unreadable, 18 the device never showed, 25 a
-        /// fastboot command failed.
+        /// Unpacks the images of every package into the temp folder and flashes them. 0 on success;
+        /// 9 a package missing or unreadable, 18 the device never showed, 25 a fastboot command
+        /// failed.
         /// </summary>
         public static int runModuleUnpackTask(List<string> files, string fbSN)
         {
@@ -79,17 +79,7 @@ namespace priraria
                 }
             }
 
-            try
-            {
-                return flash(images, fbSN);
-            }
-            finally
-            {
-                foreach (string image in images)
-                {
-                    File.Delete(image);
-                }
-            }
+            return flash(images, fbSN);
         }
 
         /// <summary>

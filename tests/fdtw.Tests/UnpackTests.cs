@@ -16,12 +16,15 @@ namespace fdtw.Tests
         {
             string a = bench.Package("a.zip", "modem.mbn", "readme.txt");
             string b = bench.Package("b.zip", "boot.img", "tz.bin");
+            string other = Path.Combine(bench.Temp, "other.img");
+            File.WriteAllText(other, "another program's file");
             (int code, string output) = bench.Run("-f " + a + " " + b + " -a");
             Assert.Equal(0, code);
             Assert.Contains("Upgrade Successful", output);
             Assert.Equal("modem boot tz", Modem.Get("flashed"));
             Assert.Equal("mbim", Modem.Get("mode"));
-            Assert.DoesNotContain(Directory.GetFiles(bench.Temp), file => !file.EndsWith(".log"));
+            Assert.True(File.Exists(other));
+            Assert.DoesNotContain(Directory.GetFiles(bench.Temp, "*", SearchOption.AllDirectories), file => file != other && !file.EndsWith(".log"));
         }
 
         [Fact]
