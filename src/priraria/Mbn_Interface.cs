@@ -292,6 +292,7 @@ namespace priraria
                         mbnDeviceService.QueryCommand(7, buf, out uint reqIdQuery);
 
                         Utility.writeLog("[MBIM_QueryCmd] QueryCommand done , waiting");
+                        autoReset.WaitOne(10000);
                     }
                     catch (Exception e)
                     {
@@ -570,9 +571,7 @@ namespace priraria
                         }
                         else
                         {
-                            // Unlike the branch above, a parse failure here is not caught and
-                            // escapes the callback.
-                            Global.getoempriInfoResult = Int32.Parse(strTab[1].TrimEnd());
+                            Int32.TryParse(strTab[1].TrimEnd(), out Global.getoempriInfoResult);
                         }
                     }
                     else if (strTab[0].StartsWith("at!boothold"))
@@ -715,7 +714,7 @@ namespace priraria
                         // a710 2   support
                         // a710 3   ""
 
-                        while (Global.getoempriInfoResult < 2)
+                        while (Global.getoempriInfoResult < 2 && retry > 0)
                         {
                             retry--;
                             Thread.Sleep(10000);
@@ -764,10 +763,9 @@ namespace priraria
                         {
                             retry = 10;
 
-                            // Polls every 10 seconds; as above, only replies that arrive count
-                            // toward the 10-try limit, and a query exception leaves the loop with
-                            // getoempriInfoResult set to 0.
-                            while (!Global.isPriidDone)
+                            // Polls every 10 seconds, up to 10 tries whether replies arrive or
+                            // not; a query exception sets getoempriInfoResult to 0.
+                            while (!Global.isPriidDone && retry > 0)
                             {
                                 retry--;
                                 Thread.Sleep(10000);
