@@ -77,7 +77,6 @@ namespace priraria
             m_OnOpenCommandSessionCompleteEventDelegate = null;
             m_OnCloseCommandSessionCompleteEventDelegate = null;
             m_OnQueryCommandCompleteEventDelegate = null;
-            m_DeviceServicesEventsSink = null;
         }
 
         /// <summary>
@@ -168,7 +167,6 @@ namespace priraria
         public static int MBIM_QueryCmd(Mbn_CmdID cmdID)
         {
             Utility.writeLog("[MBIM_QueryCmd] cmdID=" + cmdID.ToString());
-            Utility.writeLog("[MBIM_QueryCmd] cmdID=" + cmdID.ToString());
             Utility.writeLog("[MBIM_QueryCmd] Global.mbnInterfaceIDList.Count=" + Global.mbnInterfaceIDList.Count);
             List<string> removeList = new List<string>();
             Utility.writeLog("[MBIM_QueryCmd] mbn interface count" + Global.mbnInterfaceIDList.Count);
@@ -254,7 +252,7 @@ namespace priraria
                         break;
                 }
 
-                Array.Copy(returnBuf, buf, (long)returnBuf.Length);
+                Array.Copy(returnBuf, buf, returnBuf.Length);
 
                 try
                 {
@@ -428,8 +426,8 @@ namespace priraria
                     // timeout instead of waking early.
                     return;
                 }
-                bool isiti_model_found = false;
-                bool isiti_fsn_found = false;
+                bool isati_model_found = false;
+                bool isati_fsn_found = false;
 
                 if (str.Length == 0)
                 {
@@ -526,7 +524,7 @@ namespace priraria
                                 Console.WriteLine("\n\nModule Information");
                                 Console.WriteLine(line);
                                 Global.modelName = line.Split()[1];
-                                isiti_model_found = true;
+                                isati_model_found = true;
                             }
                             else if (line.StartsWith("Revision"))
                             {
@@ -555,10 +553,10 @@ namespace priraria
                                 {
                                     Global.fastbootSNList.Add(p[1].TrimEnd());
                                 }
-                                isiti_fsn_found = true;
+                                isati_fsn_found = true;
                             }
                         }
-                        if (isiti_model_found && !isiti_fsn_found)
+                        if (isati_model_found && !isati_fsn_found)
                         {
                             Global.fastbootSNList.Add("0123456789ABCD");
                         }
@@ -651,9 +649,8 @@ namespace priraria
 
                 byte[] buf = new byte[32];
                 Array.Clear(buf, 0, 32);
-                byte[] returnBuf = new byte[0];
-                returnBuf = Encoding.ASCII.GetBytes("ati");
-                Array.Copy(returnBuf, buf, (long)returnBuf.Length);
+                byte[] returnBuf = Encoding.ASCII.GetBytes("ati");
+                Array.Copy(returnBuf, buf, returnBuf.Length);
 
                 // Polls ati up to 10 times, 5 seconds apart; oemPriRebootReady is set by the
                 // callback and is never cleared here, so after one success later runs skip
@@ -721,7 +718,7 @@ namespace priraria
 
                             Array.Clear(buf, 0, 32);
                             returnBuf = Encoding.ASCII.GetBytes("at!getoempriinfo=1");
-                            Array.Copy(returnBuf, buf, (long)returnBuf.Length);
+                            Array.Copy(returnBuf, buf, returnBuf.Length);
 
                             try
                             {
@@ -772,7 +769,7 @@ namespace priraria
 
                                 Array.Clear(buf, 0, 32);
                                 returnBuf = Encoding.ASCII.GetBytes("AT!PRIID?");
-                                Array.Copy(returnBuf, buf, (long)returnBuf.Length);
+                                Array.Copy(returnBuf, buf, returnBuf.Length);
 
                                 try
                                 {
@@ -810,7 +807,7 @@ namespace priraria
 
                             Array.Clear(buf, 0, 32);
                             returnBuf = Encoding.ASCII.GetBytes("AT!ENTERCND=\"A710\"");
-                            Array.Copy(returnBuf, buf, (long)returnBuf.Length);
+                            Array.Copy(returnBuf, buf, returnBuf.Length);
 
                             try
                             {
@@ -831,7 +828,7 @@ namespace priraria
 
                             Array.Clear(buf, 0, 32);
                             returnBuf = Encoding.ASCII.GetBytes("AT!CUSTOM=\"GPIOSARENABLE\",1");
-                            Array.Copy(returnBuf, buf, (long)returnBuf.Length);
+                            Array.Copy(returnBuf, buf, returnBuf.Length);
 
                             try
                             {
@@ -852,7 +849,7 @@ namespace priraria
                             // [mbim] 5.1: All descriptors have been downloaded, reset after download
                             Array.Clear(buf, 0, 32);
                             returnBuf = Encoding.ASCII.GetBytes("at!reset");
-                            Array.Copy(returnBuf, buf, (long)returnBuf.Length);
+                            Array.Copy(returnBuf, buf, returnBuf.Length);
 
                             try
                             {
