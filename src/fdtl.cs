@@ -345,9 +345,8 @@ public class fdtl
             Utility.writeLog("[Main] Global.fastbootSNList.Count={0}" + Global.fastbootSNList.Count);
             if (Global.fastbootSNList.Count == 1)
             {
-                foreach (String item in Global.fastbootSNList)
+                foreach (String fbSN in Global.fastbootSNList)
                 {
-                    string fbSN = item;
                     ret = Module_Unpack.runModuleUnpackTask(firmware_file_List, fbSN);
                     // The unpack task can empty the serial list. The break stops enumerating a
                     // collection that has just been changed.
@@ -365,9 +364,8 @@ public class fdtl
                 Task[] taskArray = new Task[Global.fastbootSNList.Count];
                 int taskIndex = 0;
 
-                foreach (String item in Global.fastbootSNList)
+                foreach (String fbSN in Global.fastbootSNList)
                 {
-                    string fbSN = item;
                     // Inside this branch the count is known to differ from 1, so this condition is
                     // never true. The first item always takes the "not supported" path and returns
                     // 27.
@@ -400,7 +398,6 @@ public class fdtl
         {
             Utility.writeLog("[Main] wrong side");
             int control_result = 0;
-            fastboot_return loc_fastboot_result = new fastboot_return();
 
             if (Utility.callFastboot_virtual_p("devices").output.Length == 0)
             {
